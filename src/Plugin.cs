@@ -447,7 +447,7 @@ namespace CaveCrawlersTweaks
             lookPlayer = null; lookIdentity = null;
         }
 
-        private static Player Local()
+        internal static Player Local()
         {
             var gui = Singleton<GUIManager>.Instance;
             if (!Alive(gui)) return null;
@@ -461,6 +461,11 @@ namespace CaveCrawlersTweaks
         private static bool Same(Player player, PlayerIdentity? identity) =>
             identity is PlayerIdentity value && Alive(player) && player.Pointer == value.Pointer &&
             player.GetInstanceID() == value.InstanceId;
+
+        /// <summary>
+        /// A live object has a wrapper, a non-zero native pointer and has not been destroyed.
+        /// </summary>
+        private static bool Alive(UnityEngine.Object value) => value is not null && value.Pointer != IntPtr.Zero && value;
     }
 
     internal static class SoloLevelingHudObstacles

@@ -90,6 +90,21 @@ internal static partial class SoloLevelingPersistence
             log?.LogInfo("[Cave Crawlers Leveling][Profiles] Character selection and removal hooks are active; profiles will not be reused across observed character entries.");
     }
 
+    /// <summary>
+    /// Keys storage to the local account of the game's data; throws while that account is missing.
+    /// </summary>
+    private static void EnsureStorageForData(MainPlayerData data)
+    {
+        lock (Gate)
+        {
+            if (!initialized || stopped) return;
+            if (data is null || data.Pointer == nint.Zero || data.accountId == 0)
+                throw new System.InvalidOperationException("The local account is not available.");
+            accountKey = SoloLevelingSaveCodec.ProfileKey(data.accountId);
+            StorageReady = true;
+        }
+    }
+
     internal static bool EnsureForData(MainPlayerData data)
         => SoloLevelingXpObserver.Progression.Read(_ =>
         {
@@ -503,9 +518,9 @@ internal static partial class SoloLevelingPersistence
         try
         {
             SoloLevelingSaveCodec.Validate(profile);
-            // Only positive investments are restored. Enum.Parse throws on an unknown stat name,
-            // which the catch turns into a failed load.
-            var investments = profile.Investments.Where(p => p.Value > 0).ToDictionary(p => System.Enum.Parse<StatType>(p.Key), p => p.Value);
+            // Only positive investments are restored. StatOf throws on an unknown stat id, which
+            // the catch turns into a failed load.
+            var investments = profile.Investments.Where(p => p.Value > 0).ToDictionary(p => SoloLevelingStatusMenu.StatOf(p.Key), p => p.Value);
             SoloLevelingStatusMenu.RestoreInvestments(investments);
             AttributeBonusSession.RestoreInvestments(investments);
             SoloLevelingXpObserver.Progression.Restore(profile.Snapshot);
@@ -514,6 +529,9 @@ internal static partial class SoloLevelingPersistence
             activeProfileKey = key;
             lastObserved = profile.Snapshot;
             Schedule.Reset();
+            // A schema 1 save's Dexterity was refunded at migration and kept as retired.
+            if (profile.RetiredInvestments.TryGetValue("Dexterity", out var refunded) && refunded > 0)
+                SoloLevelingStatusMenu.NotifyLegacyRefund(refunded);
             reason = "Profile selected; XP, level, points and investments restored.";
             log?.LogInfo($"[Cave Crawlers Leveling][Profiles] Explicitly selected profile '{profile.Name}'; level {profile.Level}; XP {profile.Xp:0.##}; points {profile.FreePoints}.");
             return true;

@@ -25,31 +25,43 @@ internal static class SoloLevelingStatusMenu
     /// </summary>
     private static int PageCount => (Options.Length + PageSize - 1) / PageSize;
 
-    private readonly record struct StatOption(StatType Stat, float Step, string Unit);
+    /// <summary>
+    /// Id is the stat's name in the save file and the text tables; the step follows from it.
+    /// </summary>
+    private readonly record struct StatOption(StatType Stat, string Id, string Unit)
+    {
+        internal float Step => SoloLevelingStatRules.Steps[Id];
+    }
 
     private static readonly StatOption[] Options =
     [
-        new(StatType.Damage, SoloLevelingStatRules.Steps["ExtraDamage"], "flat damage (fractional storage)"),
-        new(StatType.DamagePerc, SoloLevelingStatRules.Steps["DamageMultiplier"], "pp; value/100"),
-        new(StatType.Crit, SoloLevelingStatRules.Steps["CriticalChance"], "chance percentage points"),
-        new(StatType.Crit_Dmg_Multi, SoloLevelingStatRules.Steps["CriticalDamage"], "pp; value/100"),
-        new(StatType.AtkSpeed, SoloLevelingStatRules.Steps["AttackSpeed"], "rating; +1.5% to speed factor"),
-        new(StatType.AtkRange,SoloLevelingStatRules.Steps["WeaponRange"], "absolute distance"),
-        new(StatType.Knockback, SoloLevelingStatRules.Steps["Knockback"], "knockback magnitude; consumer x0.65"),
-        new(StatType.Dodge_Chance, SoloLevelingStatRules.Steps["DodgeChance"], "dodge percentage points"),
-        new(StatType.Block_Chance, SoloLevelingStatRules.Steps["BlockChance"], "block percentage points"),
-        new(StatType.MovementSpeed, SoloLevelingStatRules.Steps["MoveSpeed"], "pp; 1+value/100"),
-        new(StatType.SpellCD, SoloLevelingStatRules.Steps["SpellHaste"], "cooldown reduction percentage points"),
-        new(StatType.TorchMaxTime, SoloLevelingStatRules.Steps["MaxTorchDuration"], "absolute duration units"),
-        new(StatType.Dexterity,SoloLevelingStatRules.Steps["Dexterity"],"pp; movement while attacking/reloading; native range -100 to +100")
+        new(StatType.Damage, "ExtraDamage", "flat damage (fractional storage)"),
+        new(StatType.DamagePerc, "DamageMultiplier", "pp; value/100"),
+        new(StatType.Crit, "CriticalChance", "chance percentage points"),
+        new(StatType.Crit_Dmg_Multi, "CriticalDamage", "pp; value/100"),
+        new(StatType.AtkSpeed, "AttackSpeed", "rating; +1.5% to speed factor"),
+        new(StatType.AtkRange, "WeaponRange", "absolute distance"),
+        new(StatType.Knockback, "Knockback", "knockback magnitude; consumer x0.65"),
+        new(StatType.Dodge_Chance, "DodgeChance", "dodge percentage points"),
+        new(StatType.Block_Chance, "BlockChance", "block percentage points"),
+        new(StatType.MovementSpeed, "MoveSpeed", "pp; 1+value/100"),
+        new(StatType.SpellCD, "SpellHaste", "cooldown reduction percentage points"),
+        new(StatType.TorchMaxTime, "MaxTorchDuration", "absolute duration units"),
+        new(StatType.Dexterity, "Dexterity", "pp; movement while attacking/reloading; native range -100 to +100")
     ];
+
+    /// <summary>
+    /// The Options table is the one pairing of each StatType with its id; an unknown id throws.
+    /// </summary>
+    internal static string StatId(StatType stat) => Options.First(o => o.Stat == stat).Id;
+    internal static StatType StatOf(string id) => Options.First(o => o.Id == id).Stat;
 
     internal static void NotifyLegacyRefund(long points)
         => message = $"Legacy Dexterity removed. Refunded points: {points}. Other investment counts are unchanged.";
 
     internal static Dictionary<string, long> ExportInvestments()
         => Investments.Export().ToDictionary(
-            p => p.Key.ToString(), p => p.Value, StringComparer.Ordinal);
+            p => StatId(p.Key), p => p.Value, StringComparer.Ordinal);
 
     /// <summary>
     /// Restoring builds a fresh instance, so points from the previous profile never carry over.
@@ -172,7 +184,7 @@ internal static class SoloLevelingStatusMenu
             eventType = Event.current is null ? "null" : Event.current.type.ToString();
             // GUI.enabled is restored in finally only after it has been read here.
             stage = "GUI.enabled.get"; enabled = GUI.enabled; restore = true;
-            using var _ = SoloLevelingTheme.Paint();
+            using var paint = SoloLevelingTheme.Paint();
             var layout = SoloLevelingMenuLayout.Status(Screen.width, Screen.height);
             var panel = layout.Panel;
             float width = panel.width, height = panel.height;
@@ -216,11 +228,11 @@ internal static class SoloLevelingStatusMenu
                 SoloLevelingTheme.Card(row);
                 GUI.enabled = enabled;
                 SoloLevelingTheme.Label(new Rect(36, y + 2, width - 116, 22),
-                    SoloLevelingUiText.Stat(option.Stat.ToString()) + ": " +
+                    SoloLevelingUiText.Stat(option.Id) + ": " +
                     (float.IsFinite(current) ? SoloLevelingUiText.Number(current) : "—"));
                 var details = new Rect(36, y + 22, width - 116, Math.Max(16, layout.RowHeight - 28));
                 SoloLevelingTheme.Small(details, $"Invested: {Investments.Points(option.Stat)} | " +
-                    (valid ? SoloLevelingUiText.Description(option.Stat.ToString()) : reason));
+                    (valid ? SoloLevelingUiText.Description(option.Id) : reason));
                 // After a purchase, every buy button stays disabled for the rest of that frame,
                 // limiting clicks to one purchase per frame.
                 GUI.enabled = enabled & valid && lastPurchaseFrame != Time.frameCount;
@@ -228,7 +240,7 @@ internal static class SoloLevelingStatusMenu
                     new Rect(panel.x + width - 90, y + 5, 64, Math.Min(32, layout.RowHeight - 10)),
                     "+" + SoloLevelingUiText.Number(option.Step));
                 if (row.Contains(Event.current.mousePosition))
-                    help = SoloLevelingUiText.Stat(option.Stat.ToString()) + ": " + SoloLevelingUiText.Description(option.Stat.ToString()) + "\n" + detail + (valid ? "" : "\n" + reason);
+                    help = SoloLevelingUiText.Stat(option.Id) + ": " + SoloLevelingUiText.Description(option.Id) + "\n" + detail + (valid ? "" : "\n" + reason);
                 if (purchase)
                 {
                     lastPurchaseFrame = Time.frameCount;
@@ -254,8 +266,8 @@ internal static class SoloLevelingStatusMenu
                     }
                     long remaining = SoloLevelingXpObserver.Progression.Snapshot.FreePoints;
                     message = success
-                        ? $"{SoloLevelingUiText.Stat(option.Stat.ToString())} +{SoloLevelingUiText.Number(option.Step)}: 1 point invested; available {remaining}."
-                        : $"{SoloLevelingUiText.Stat(option.Stat.ToString())}: refused; {attemptReason}";
+                        ? $"{SoloLevelingUiText.Stat(option.Id)} +{SoloLevelingUiText.Number(option.Step)}: 1 point invested; available {remaining}."
+                        : $"{SoloLevelingUiText.Stat(option.Id)}: refused; {attemptReason}";
                 }
             }
             float footer = panel.y + height - 34;

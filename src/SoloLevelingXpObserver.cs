@@ -156,6 +156,29 @@ internal static partial class SoloLevelingXpObserver
     }
 
     /// <summary>
+    /// Credits what this call gave the game's data, including what its level-ups consumed, less
+    /// what nested calls already credited; the whole credit is passed up to the enclosing call.
+    /// </summary>
+    private static void Postfix(MainPlayerData __1, Observation? __state)
+    {
+        if (__state is null || __state.Processed) return;
+        __state.Processed = true;
+        try
+        {
+            if (__1 is null || __1.Pointer != __state.DataPointer) return;
+            var credit = OriginalXpCredit.Measure(__state.LevelBefore, __state.XpBefore, __1.level, __1.xp,
+                ExperienceManager.RequiredXP);
+            var own = credit - __state.NestedCredit;
+            if (own > 0d) Progression.AddXp(own);
+            if (__state.Parent is not null) __state.Parent.NestedCredit += credit;
+        }
+        catch (Exception error)
+        {
+            Warn("Não foi possível creditar o XP observado", error);
+        }
+    }
+
+    /// <summary>
     /// Harmony runs finalizers even when the original method throws, so the stack is always popped.
     /// The reference check keeps an out-of-order exit from popping someone else's frame.
     /// </summary>
