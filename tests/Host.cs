@@ -14,15 +14,31 @@ internal sealed class Host : IDisposable
 
     internal string Run(params string[] commands)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ExampleHost.dll"));
-        start.ArgumentList.Add(Folder);
-        using var process = Process.Start(start)!;
+        using var process = Start();
         var output = process.StandardOutput.ReadToEndAsync();
         process.StandardInput.Write(string.Join("\n", commands) + "\nquit\n");
         process.StandardInput.Close();
         process.WaitForExit();
         return output.Result;
+    }
+
+    /// <summary>Runs the commands, then ends the game the hard way: no quit, pause or unload.</summary>
+    internal void RunAndKill(params string[] commands)
+    {
+        using var process = Start();
+        process.StandardInput.Write(string.Join("\n", commands) + "\nstats\n");
+        process.StandardInput.Flush();
+        while (process.StandardOutput.ReadLine() is string line && !line.StartsWith("stat: Dexterity")) { }
+        process.Kill();
+        process.WaitForExit();
+    }
+
+    private Process Start()
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ExampleHost.dll"));
+        start.ArgumentList.Add(Folder);
+        return Process.Start(start)!;
     }
 
     /// <summary>The player appears, the plugin sees them ready, and the first profile is created.</summary>
