@@ -168,9 +168,9 @@ internal static partial class SoloLevelingXpObserver
             if (__1 is null || __1.Pointer != __state.DataPointer) return;
             var credit = OriginalXpCredit.Measure(__state.LevelBefore, __state.XpBefore, __1.level, __1.xp,
                 ExperienceManager.RequiredXP);
+            if (__state.Parent is not null) __state.Parent.NestedCredit += credit;
             var own = credit - __state.NestedCredit;
             if (own > 0d) Progression.AddXp(own);
-            if (__state.Parent is not null) __state.Parent.NestedCredit += credit;
         }
         catch (Exception error)
         {
