@@ -117,7 +117,7 @@ internal static class AttributeBonusSession
     internal static void LogInvestment(StatType stat, long points) =>
         log?.LogInfo($"[Cave Crawlers Leveling] Invested in {SoloLevelingUiText.Stat(SoloLevelingStatusMenu.StatId(stat))}; {points} point(s) in this stat.");
 
-    private static PlayerIdentity Identity(Player player) => new(player.Pointer, player.GetInstanceID());
+    internal static PlayerIdentity Identity(Player player) => new(player.Pointer, player.GetInstanceID());
 
     /// <summary>
     /// The raw stored amount, without the base or any clamp.

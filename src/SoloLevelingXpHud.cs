@@ -15,7 +15,7 @@ internal static class SoloLevelingXpHud
     {
         if (!AttributeBonusSession.IsPrimaryController(controllerId) || !SoloLevelingPersistence.ProgressionReady) return;
         var player = SoloLevelingMenuInput.Local();
-        PlayerIdentity? identity = player is null ? null : new PlayerIdentity(player.Pointer, player.GetInstanceID());
+        PlayerIdentity? identity = player is null ? null : AttributeBonusSession.Identity(player);
         // A failed HUD stays off until the player or the screen size changes.
         if (suspendedPlayer is not null && suspendedPlayer == identity &&
             suspendedWidth == Screen.width && suspendedHeight == Screen.height) return;
