@@ -19,7 +19,7 @@ namespace UnityEngine
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum CursorLockMode { None, Locked }
     public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, ScrollWheel, Repaint, Used }
-    public enum KeyCode { None = 0, Backspace = 8, Return = 13, Escape = 27, F9 = 290 }
+    public enum KeyCode { None = 0, Backspace = 8, F9 = 290 }
 
     public class Object : Il2CppObjectBase
     {
