@@ -21,7 +21,7 @@ public class StatInfo
     {
         [StatType.Damage] = new() { BaseAmount = 1f },
         [StatType.DamagePerc] = new() { BaseAmount = 100f, UseMin = true, minValue = 0f },
-        [StatType.Crit] = new() { BaseAmount = 5f, UseMin = true, minValue = 0f, UseMax = true, maxValue = 100f },
+        [StatType.Crit] = new() { BaseAmount = 5f, UseMin = true, minValue = 0f },
         [StatType.Crit_Dmg_Multi] = new() { BaseAmount = 150f, UseMin = true, minValue = 100f },
         [StatType.AtkSpeed] = new() { BaseAmount = 0f, UseMax = true, maxValue = 100f },
         [StatType.AtkRange] = new() { BaseAmount = 1.5f },

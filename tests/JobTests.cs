@@ -90,10 +90,14 @@ public class JobTests
         Assert.Contains("Invested in Extra Damage; 1 point(s) in this stat.", output);
         Assert.Contains("Invested: 5 | No attribute points available (requires 1).", output);
 
-        // Critical Chance starts at 5; the 96th purchase meets the 100% cap.
-        output = host.Run([.. Host.NewProfile, "xp 100000", "key F9", .. Enumerable.Repeat("click +1", 96), "stats", "show"]);
+        // Critical Chance starts at 5 and the game sets it no maximum: the 96th purchase meets the
+        // plugin's 100% cap. Attack Speed's 101st meets the game's own limit of 100.
+        output = host.Run([.. Host.NewProfile, "xp 1000000", "key F9", .. Enumerable.Repeat("click +1", 96),
+            .. Enumerable.Repeat("click 714 461", 101), "stats", "show"]);
         Assert.Contains("stat: Crit 100\n", output);
-        Assert.Contains("Invested: 95 | Stat limit or invalid value", output);
+        Assert.Contains("Invested: 95 | Critical Chance would exceed 100%.", output);
+        Assert.Contains("stat: AtkSpeed 100\n", output);
+        Assert.Contains("Invested: 100 | Stat limit or invalid value", output);
     }
 
     [Fact]
