@@ -348,7 +348,7 @@ internal static partial class SoloLevelingPersistence
         {
             lock (Gate)
             {
-                if (!StorageReady || !ValidName(name) || !TryGetProfile(id, out var profile, out _))
+                if (!StorageReady || !ValidName(name) || !TryGetProfile(id, out var profile, out var key))
                 { result = "Profile could not be renamed; check selection and name."; return false; }
                 // Saving progress first keeps the rename commit from writing a document whose
                 // active profile is older than memory.
@@ -358,6 +358,8 @@ internal static partial class SoloLevelingPersistence
                     FlushLocked(immediate: true, shutdown: true);
                     if (Schedule.Dirty) { result = "Current profile could not be saved; rename cancelled."; return false; }
                 }
+                // The flush may have replaced the profile object, so it is fetched again by key.
+                profile = Document.Profiles[key];
                 // The profile id remains the immutable association key throughout the edit.
                 var previous = profile.Name;
                 profile.Name = name.Trim();

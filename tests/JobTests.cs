@@ -121,7 +121,8 @@ public class JobTests
     public void RenameRenamesTheActiveProfileByTheNameRules()
     {
         using var host = new Host();
-        var output = host.Run([.. Host.NewProfile, "key F9", "click Change Profile", "click Edit Name",
+        // The grant leaves progress unsaved, so the rename's flush replaces the stored profile first.
+        var output = host.Run([.. Host.NewProfile, "xp 60", "key F9", "click Change Profile", "click Edit Name",
             "click Hunter Profile", "key Backspace 14", "click Rename", "show", "type Renamed", "click Rename", "click Close", "key F9", "show"]);
         var shows = Shows(output);
         Assert.Contains("Profile could not be renamed; check selection and name.", shows[0]);
