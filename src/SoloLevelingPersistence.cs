@@ -152,7 +152,7 @@ internal static partial class SoloLevelingPersistence
     {
         try
         {
-            if (player == null || ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)player).Pointer == nint.Zero) return;
+            if (player == null || player.Pointer == nint.Zero) return;
             // Only the locally owned Photon view ends the session; selection events for remote
             // players are ignored.
             if (player.view == null || !player.view.IsMine) return;
@@ -168,11 +168,11 @@ internal static partial class SoloLevelingPersistence
     {
         try
         {
-            if (record is null || ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)record).Pointer == nint.Zero) return;
+            if (record is null || record.Pointer == nint.Zero) return;
             bool active;
             // The pointer comparison is made under Gate. Deleting any record other than the one
             // observed for this session leaves the active profile attached.
-            lock (Gate) active = savedRecordPointer == ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)record).Pointer;
+            lock (Gate) active = savedRecordPointer == record.Pointer;
             // PlayerSaved deletion is the owned character-removal boundary; ended races are handled by EndCharacterSession's state gate.
             if (active) EndCharacterSession("active character death/deletion");
         }

@@ -147,7 +147,7 @@ internal static class SoloLevelingStatusMenu
             { reason = "The next step would exceed 100 percentage points; purchase blocked."; return false; }
         // The free-point check comes last, so a stat that is blocked shows its own reason instead
         // of the point shortage.
-        if (SoloLevelingXpObserver.Progression!.Snapshot.FreePoints <= 0)
+        if (SoloLevelingXpObserver.Progression.Snapshot.FreePoints <= 0)
         { reason = "No attribute points available (requires 1)."; return false; }
         reason = $"Available; {reason}; unclamped={unclamped}; step={option.Step}.";
         return true;
@@ -190,7 +190,7 @@ internal static class SoloLevelingStatusMenu
             float width = panel.width, height = panel.height;
             stage = "Theme.Panel status";
             SoloLevelingTheme.Panel(panel);
-            var xp = SoloLevelingXpObserver.Progression!.Snapshot;
+            var xp = SoloLevelingXpObserver.Progression.Snapshot;
             string profile = SoloLevelingPersistence.ActiveProfileName ?? "No profile";
             SoloLevelingTheme.Title(new Rect(26, panel.y + 10, width - 32, 26),
                 layout.Compact ? "SYSTEM / STATUS" : "SYSTEM / PLAYER STATUS");
@@ -250,7 +250,7 @@ internal static class SoloLevelingStatusMenu
                     bool allowed = CanInvest(option, out _, out _, out var attemptReason);
                     bool identityReady = AttributeBonusSession.TryReadyPlayer(out _, out var identity, out var identityReason);
                     if (!identityReady) attemptReason = identityReason;
-                    bool success = allowed && identityReady && Investments.TryInvest(SoloLevelingXpObserver.Progression!, option.Stat, () =>
+                    bool success = allowed && identityReady && Investments.TryInvest(SoloLevelingXpObserver.Progression, option.Stat, () =>
                         AttributeBonusSession.Invest(option.Stat, option.Step, identity, out attemptReason));
                     // When the reservation is refused before the investment callback runs,
                     // attemptReason still holds the "Available;" text from CanInvest. It is
