@@ -100,7 +100,7 @@ namespace CaveCrawlersTweaks
         internal const string ProfileTitle = "SYSTEM / PROFILE SELECTION";
         internal const string CompactProfileTitle = "SYSTEM / PROFILES";
         internal const string PlayerStatusTitle = "SYSTEM / PLAYER STATUS";
-        internal const string DexterityDescription = "pp; movement while attacking/reloading; native range -100 to +100";
+        internal const string DexterityUnit = "pp; movement while attacking/reloading; native range -100 to +100";
         private static readonly System.Collections.Generic.IReadOnlyDictionary<string, string> Descriptions = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal)
         {
             ["ExtraDamage"] = "Adds flat weapon damage.",

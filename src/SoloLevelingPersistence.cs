@@ -67,7 +67,7 @@ internal static partial class SoloLevelingPersistence
                 repository = new SoloLevelingSaveRepository(path, Warn);
                 // Documents older than schema 3 are only reported here; nothing is written until a
                 // profile action commits.
-                if (repository.Document.SourceSchemaVersion < 3)
+                if (repository.Document.SourceSchemaVersion < SoloLevelingSaveCodec.SchemaVersion)
                     log.LogInfo("[Cave Crawlers Leveling][Profiles] Legacy account progress is preserved as an unselected Legacy Profile. Migration commits only after an explicit profile action; no character ownership is inferred.");
                 log.LogInfo("[Cave Crawlers Leveling][Profiles] Storage initialized; an explicit profile choice is required for each character session.");
             }

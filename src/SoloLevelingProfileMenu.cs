@@ -70,7 +70,7 @@ namespace CaveCrawlersTweaks
                 phase = "GUI.enabled.get"; previousEnabled = GUI.enabled; paint = SoloLevelingTheme.Paint(); painting = true;
                 panel = SoloLevelingMenuLayout.Profiles(Screen.width, Screen.height);
                 SoloLevelingTheme.Panel(panel);
-                SoloLevelingTheme.Title(new Rect(panel.x + 16f, panel.y + 10f, panel.width - 32f, 26f), panel.width < 440f ? "SYSTEM / PROFILES" : "SYSTEM / PROFILE SELECTION");
+                SoloLevelingTheme.Title(new Rect(panel.x + 16f, panel.y + 10f, panel.width - 32f, 26f), panel.width < 440f ? SoloLevelingUiText.CompactProfileTitle : SoloLevelingUiText.ProfileTitle);
                 SoloLevelingTheme.Divider(panel.x + 16f, panel.y + 40f, panel.width - 32f);
 
                 bool compact = panel.height < 400f;

@@ -123,7 +123,7 @@ internal static class SoloLevelingSaveCodec
         if (bytes.Length > MaxBytes) throw new InvalidDataException("Save too large.");
         // The same MaxDepth of 12 is used for parsing and for deserialization, so both steps
         // reject the same nesting.
-        using var doc = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 12 });
+        using var doc = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = Options.MaxDepth });
         int schema = doc.RootElement.GetProperty("SchemaVersion").GetInt32();
         if (schema < 1 || schema > SchemaVersion) throw new InvalidDataException("Unsupported schema.");
         // All three schema branches check the exact set of root fields. Schema 1 has no
@@ -155,7 +155,7 @@ internal static class SoloLevelingSaveCodec
             var investments = profile.Value.GetProperty("Investments");
             ExactProperties(investments, investments.EnumerateObject().Select(p => p.Name).ToArray());
         }
-        if (schema == 3)
+        if (schema == SchemaVersion)
         {
             // Deserialization happens only after the raw structure checks pass, so duplicate or
             // unknown fields are already rejected and cannot be silently dropped or overwritten.

@@ -47,7 +47,7 @@ internal static class SoloLevelingStatusMenu
         new(StatType.MovementSpeed, "MoveSpeed", "pp; 1+value/100"),
         new(StatType.SpellCD, "SpellHaste", "cooldown reduction percentage points"),
         new(StatType.TorchMaxTime, "MaxTorchDuration", "absolute duration units"),
-        new(StatType.Dexterity, "Dexterity", "pp; movement while attacking/reloading; native range -100 to +100")
+        new(StatType.Dexterity, "Dexterity", SoloLevelingUiText.DexterityUnit)
     ];
 
     /// <summary>
@@ -193,7 +193,7 @@ internal static class SoloLevelingStatusMenu
             var xp = SoloLevelingXpObserver.Progression.Snapshot;
             string profile = SoloLevelingPersistence.ActiveProfileName ?? "No profile";
             SoloLevelingTheme.Title(new Rect(26, panel.y + 10, width - 32, 26),
-                layout.Compact ? "SYSTEM / STATUS" : "SYSTEM / PLAYER STATUS");
+                layout.Compact ? "SYSTEM / STATUS" : SoloLevelingUiText.PlayerStatusTitle);
             SoloLevelingTheme.Label(new Rect(26, panel.y + (layout.Compact ? 32 : 44),
                 width - (layout.Compact ? 110 : 170), 22), SoloLevelingTheme.Fit(profile, width - (layout.Compact ? 110 : 170), 7.6f));
             var level = new Rect(panel.x + width - 100, panel.y + (layout.Compact ? 32 : 10), 86, 24);
