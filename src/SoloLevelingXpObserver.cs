@@ -60,7 +60,7 @@ internal static partial class SoloLevelingXpObserver
                         finalizer: new HarmonyMethod(Hook(nameof(Finalizer))));
                     // Lifecycle hooks report failure by returning false rather than throwing, so a
                     // missing hook never rolls back the XP observer.
-                    bool initialLifecycleReady = TryInstallLifecyclePatch(candidate,
+                    bool selectionLifecycleReady = TryInstallLifecyclePatch(candidate,
                         typeof(Characters),
                         nameof(Characters.OnPlayerSelected),
                         new[] { typeof(Player), typeof(PlayerSaved) },
@@ -72,7 +72,7 @@ internal static partial class SoloLevelingXpObserver
                         nameof(DeletePlayerPrefix));
                     // Profile progression unlocks only if both the selection hook and the deletion
                     // hook are in place.
-                    SoloLevelingPersistence.SetLifecycleHooksReady(initialLifecycleReady && deleteLifecycleReady);
+                    SoloLevelingPersistence.SetLifecycleHooksReady(selectionLifecycleReady && deleteLifecycleReady);
                     harmony = candidate;
                 }
                 catch
